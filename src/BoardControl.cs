@@ -158,9 +158,9 @@ namespace Intel.SSR.Actions.BoardControl
                         pb80 = hif.ReadPort80();
                     }
 
-                    // The counter only reaches MAX_RETRY when no read matched, so this marks a
-                    // timeout; the last code read is put in the message in hex.
-                    if (iRetry == MAX_RETRY)
+                    // A last code read that is still neither F6h nor F5h marks a timeout; it is
+                    // put in the message in hex.
+                    if (pb80 != 0xF6 && pb80 != 0xF5)
                         throw new Exception("Can't reset board...Port 80 = " + pb80.ToString("X"));
                 }
 
@@ -199,7 +199,7 @@ namespace Intel.SSR.Actions.BoardControl
                         pb80 = hif.ReadPort80();
                     }
 
-                    if (iRetry == MAX_RETRY)
+                    if (pb80 != 0xF6 && pb80 != 0xF5)
                         throw new Exception("Can't restart board...Port 80 = " + pb80.ToString("X"));
                 }
             }
@@ -251,7 +251,7 @@ namespace Intel.SSR.Actions.BoardControl
                         pb80 = hif.ReadPort80();                        
                     }
 
-                    if (iRetry == MAX_RETRY)
+                    if (pb80 != 0xF6 && pb80 != 0xF5)
                         throw new Exception("Can't reset board...Port 80 = " + pb80.ToString("X"));               
                 }
 
@@ -326,7 +326,7 @@ namespace Intel.SSR.Actions.BoardControl
                         
                     }
 
-                    if (k == MAX_RETRY)
+                    if (b != 0xf6 && b != 0xf5)
                         throw new Exception("Can't restart board...Port 80 = " + b.ToString("X"));
                 }
                                 

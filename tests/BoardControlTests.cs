@@ -110,9 +110,6 @@ public class BoardControlTests : IDisposable
         Assert.Equal(0x06, board.Cf9);
         Assert.Equal(HostInterfaceType.Sucket, board.GetInterfaceType());
         Assert.Equal(0xF6, board.ReadPort80());
-
-        Exception ex = Assert.Throws<Exception>(() => new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, int.MaxValue), null).ICHResetBoard());
-        Assert.Equal("Can't reset board...Port 80 = 2A", ex.Message);
     }
 
     [Fact]
@@ -123,9 +120,24 @@ public class BoardControlTests : IDisposable
         Assert.Equal(0x0E, board.Cf9);
         Assert.Equal(HostInterfaceType.Sucket, board.GetInterfaceType());
         Assert.Equal(0xF6, board.ReadPort80());
+    }
 
-        Exception ex = Assert.Throws<Exception>(() => new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, int.MaxValue), null).ICHRestartBoard());
-        Assert.Equal("Can't restart board...Port 80 = 2A", ex.Message);
+    [Fact]
+    public void EachPollAcceptsReadyOnTheLastReadAndThrowsOneReadLater()
+    {
+        // The first read and MAX_RETRY = 150 more: ready on the 151st passes, on the 152nd throws.
+        foreach ((Action<BoardControl> job, string message) in new (Action<BoardControl>, string)[]
+        {
+            (c => c.ICHResetBoard(), "Can't reset board...Port 80 = 2A"),
+            (c => c.ICHRestartBoard(), "Can't restart board...Port 80 = 2A"),
+            (c => c.KTCtargetReset(), "Can't reset board...Port 80 = 2A"),
+            (c => c.KTCtargetRestart(), "Can't restart board...Port 80 = 2A"),
+        })
+        {
+            job(new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, 150), null));
+            BoardControl late = new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, 151), null);
+            Assert.Equal(message, Assert.Throws<Exception>(() => job(late)).Message);
+        }
     }
 
     [Theory]
