@@ -102,22 +102,14 @@ public class BoardControlTests : IDisposable
         }
     }
 
-    [Fact]
-    public void ICHResetBoardWrites06ToCf9AndWaitsForPost()
+    [Theory]
+    [InlineData("ICHResetBoard", 0x06)]
+    [InlineData("ICHRestartBoard", 0x0E)]
+    public void ICHResetAndRestartWriteCf9ReconnectAndWaitForPost(string job, byte cf9)
     {
         RecordingBoard board = new RecordingBoard(HostInterfaceType.Sucket, 5);
-        new BoardControl(board, null).ICHResetBoard();
-        Assert.Equal(0x06, board.Cf9);
-        Assert.Equal(HostInterfaceType.Sucket, board.GetInterfaceType());
-        Assert.Equal(0xF6, board.ReadPort80());
-    }
-
-    [Fact]
-    public void ICHRestartBoardWrites0EToCf9AndWaitsForPost()
-    {
-        RecordingBoard board = new RecordingBoard(HostInterfaceType.Sucket, 5);
-        new BoardControl(board, null).ICHRestartBoard();
-        Assert.Equal(0x0E, board.Cf9);
+        typeof(BoardControl).GetMethod(job).Invoke(new BoardControl(board, null), null);
+        Assert.Equal(cf9, board.Cf9);
         Assert.Equal(HostInterfaceType.Sucket, board.GetInterfaceType());
         Assert.Equal(0xF6, board.ReadPort80());
     }
