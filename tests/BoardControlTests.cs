@@ -58,9 +58,10 @@ public class BoardControlTests : IDisposable
         }
     }
 
-    private static int Delay(BoardControl control, string field)
+    private static int[] Delays(BoardControl control)
     {
-        return (int)typeof(BoardControl).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
+        return Array.ConvertAll(new[] { "iCHresetDelay", "iCHrestartDelay", "kTCtargetResetDelay", "kTCtargetRestartDelay" },
+            field => (int)typeof(BoardControl).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control));
     }
 
     private static long Elapsed(Action job)
@@ -75,11 +76,11 @@ public class BoardControlTests : IDisposable
     {
         File.WriteAllText("timers.ini", " [ichreset] \n Delay = 7 \n[ICHRESTART]\ndelay=\n[KTC]\ntargetrestart=9\n");
         BoardControl control = new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, 0), null);
-        Assert.Equal(new[] { 7, 10000, 20000, 9 }, new[] { Delay(control, "iCHresetDelay"), Delay(control, "iCHrestartDelay"), Delay(control, "kTCtargetResetDelay"), Delay(control, "kTCtargetRestartDelay") });
+        Assert.Equal(new[] { 7, 10000, 20000, 9 }, Delays(control));
 
         File.Delete("timers.ini");
         control = new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, 0), null);
-        Assert.Equal(new[] { 10000, 10000, 20000, 20000 }, new[] { Delay(control, "iCHresetDelay"), Delay(control, "iCHrestartDelay"), Delay(control, "kTCtargetResetDelay"), Delay(control, "kTCtargetRestartDelay") });
+        Assert.Equal(new[] { 10000, 10000, 20000, 20000 }, Delays(control));
 
         File.WriteAllText("timers.ini", "[KTC]\ntargetreset=soon\n");
         Assert.Throws<FormatException>(() => new BoardControl(new SimulatedBoard(HostInterfaceType.Pci, BAR, 0), null));
