@@ -25,7 +25,7 @@ namespace Intel.SSR.Actions.BoardControl
         #region Fields
 
         private IHostInterface hif;
-        private stlibs.stlibs m;
+        private stlibs.stlibs logger;
         private int iCHresetDelay;
         private int iCHrestartDelay;
         private int kTCtargetResetDelay;
@@ -38,12 +38,12 @@ namespace Intel.SSR.Actions.BoardControl
         /// <summary>
         /// constructor
         /// </summary>
-        public BoardControl(IHostInterface hif, stlibs.stlibs m)
+        public BoardControl(IHostInterface hif, stlibs.stlibs logger)
         {
             try
             {
                 this.hif = hif;
-                this.m = m;
+                this.logger = logger;
 
                 // Configure delays values
                 ini objTimersFile = new ini(Path.Combine(Directory.GetCurrentDirectory(), "timers.ini"));
@@ -398,9 +398,9 @@ namespace Intel.SSR.Actions.BoardControl
         /// <param name="message"></param>
         private void wtinfo(string message)
         {
-            // Logging is skipped when no logger was passed, so every log helper accepts a null m.
-            if (m != null)
-                m.wtinfo(message);
+            // Logging is skipped when no logger was passed, so every log helper accepts a null logger.
+            if (logger != null)
+                logger.wtinfo(message);
         }
 
         /// <summary>
@@ -409,8 +409,8 @@ namespace Intel.SSR.Actions.BoardControl
         /// <param name="message"></param>
         private void wterror(string message)
         {
-            if (m != null)
-                m.wterror(message);
+            if (logger != null)
+                logger.wterror(message);
         }
 
         /// <summary>
@@ -419,15 +419,15 @@ namespace Intel.SSR.Actions.BoardControl
         /// <param name="message"></param>
         private void wtwarning(string message)
         {
-            if (m != null)
-                m.wtwarning(message);
+            if (logger != null)
+                logger.wtwarning(message);
 
         }
 
         private void wtdebug(string message)
         {
-            if (m != null)
-                m.wtdebug(message);
+            if (logger != null)
+                logger.wtdebug(message);
         }
         #endregion
 
