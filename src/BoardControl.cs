@@ -278,7 +278,7 @@ namespace Intel.SSR.Actions.BoardControl
         {
             uint uiCounter1;
             uint uiCounter2;
-            int k;
+            int iRetry;
             int ifac;
             ulong barAddr = 0;
             string KTCVendorId = "82A2";
@@ -312,22 +312,22 @@ namespace Intel.SSR.Actions.BoardControl
                 Thread.Sleep(kTCtargetRestartDelay);
                 hif.Init(ifac, null);
                                 
-                byte b = hif.ReadPort80();
+                byte pb80 = hif.ReadPort80();
                 
-                if (b != 0xf6 && b != 0xf5)
+                if (pb80 != 0xf6 && pb80 != 0xf5)
                 {
-                    for (k = 0; k < MAX_RETRY; k++)
+                    for (iRetry = 0; iRetry < MAX_RETRY; iRetry++)
                     {
-                        if (b == 0xf6 || b == 0xf5)
+                        if (pb80 == 0xf6 || pb80 == 0xf5)
 
                              break;
 
-                        b = hif.ReadPort80();
+                        pb80 = hif.ReadPort80();
                         
                     }
 
-                    if (b != 0xf6 && b != 0xf5)
-                        throw new Exception("Can't restart board...Port 80 = " + b.ToString("X"));
+                    if (pb80 != 0xf6 && pb80 != 0xf5)
+                        throw new Exception("Can't restart board...Port 80 = " + pb80.ToString("X"));
                 }
                                 
            
