@@ -10,13 +10,13 @@ namespace tutilities
     public static class SytemINIoperations
     {
         /// <summary>
-        /// Returns BAR number bar of the device, written in hex under key BAR&lt;n&gt; of the
-        /// device's section; 0 when the key is missing.
+        /// Returns BAR number bar, written in hex under key BAR&lt;n&gt; of the section named by
+        /// the vendor id; 0 when the key is missing.
         /// </summary>
-        public static ulong GetBarAsUlong(string deviceId, int bar)
+        public static ulong GetBarAsUlong(string vendorId, int bar)
         {
             ini objSystemFile = new ini(Path.Combine(Directory.GetCurrentDirectory(), "system.ini"));
-            string strBar = objSystemFile.IniReadValue(deviceId, "BAR" + bar);
+            string strBar = objSystemFile.IniReadValue(vendorId, "BAR" + bar);
 
             if (strBar == "")
                 return 0;
